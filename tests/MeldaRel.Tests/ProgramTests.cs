@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 using Xunit;
 
 namespace MeldaRel.Tests
@@ -13,7 +15,11 @@ namespace MeldaRel.Tests
     // The console programs, run as processes from their own folders, the way Windows runs them.
     public class ProgramTests : DataHomeTest
     {
-        private string ActiveSetupLog => Path.Combine(DataHome, "RenlaNo", "MyGPMPtool", "ActiveSetup.log");
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private static readonly string[] InstalledFiles = { "MeldaRel.exe", "MeldaRel.Updater.exe", "MyGPMPtool.Uninstaller.exe", "appsettings.json" };
+
+        private string InstallDir => Path.Combine(DataHome, "RenlaNo", "MyGPMPtool");
+        private string ActiveSetupLog => Path.Combine(InstallDir, "ActiveSetup.log");
 
         [Fact]
         public void Updater_DownloadsChecksAndSwapsInTheNewExe_ThenStartsIt()
@@ -71,6 +77,45 @@ namespace MeldaRel.Tests
         {
             Assert.Equal(0, Run(Path.Combine(AppContext.BaseDirectory, "MyGPMPtool.ActiveSetup.dll"), DataHome));
             Assert.Contains("Executable not found", File.ReadAllText(ActiveSetupLog));
+        }
+
+        [Fact]
+        public void Installer_ExtractsItsFourPayloadFiles_IntoTheInstallFolder()
+        {
+            // Here the installer stops after extracting, at the shortcut step, which needs Windows Script Host.
+            Run(Path.Combine(AppContext.BaseDirectory, "MyGPMPtool.Installer.dll"), DataHome);
+
+            Assert.Equal(InstalledFiles.Order(), Directory.GetFiles(InstallDir).Select(Path.GetFileName).Order());
+            Assert.All(InstalledFiles.Where(file => file.EndsWith(".exe")),
+                file => Assert.Equal("MZ"u8.ToArray(), File.ReadAllBytes(Path.Combine(InstallDir, file))[..2]));
+            Assert.Contains("ProgrammeName", File.ReadAllText(Path.Combine(InstallDir, "appsettings.json")));
+        }
+
+        [Fact]
+        public void Uninstaller_RemovesTheRunEntry_TheAppKey_TheShortcut_AndTheInstalledFiles()
+        {
+            Directory.CreateDirectory(InstallDir);
+            foreach (var file in InstalledFiles) File.WriteAllText(Path.Combine(InstallDir, file), file);
+            var shortcut = Path.Combine(Directory.CreateDirectory(Path.Combine(DataHome, "Desktop")).FullName, "MyGPMPtool.lnk");
+            File.WriteAllText(shortcut, "");
+            using (var run = Registry.CurrentUser.CreateSubKey(RunKey))
+            {
+                run.SetValue("MyGPMPtool", Path.Combine(InstallDir, "MeldaRel.exe"));
+                run.SetValue("OtherApp", "other.exe");
+            }
+            using (var app = Registry.CurrentUser.CreateSubKey(@"Software\RenlaNo\MyGPMPtool"))
+            {
+                app.SetValue("Installed", 1, RegistryValueKind.DWord);
+                app.SetValue("InstallDir", InstallDir);
+            }
+
+            Assert.Equal(0, Run(Path.Combine(AppContext.BaseDirectory, "MyGPMPtool.Uninstaller.dll"), DataHome, "/silent"));
+
+            using (var run = Registry.CurrentUser.OpenSubKey(RunKey))
+                Assert.Equal((null, "other.exe"), (run!.GetValue("MyGPMPtool"), run.GetValue("OtherApp")));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\RenlaNo\MyGPMPtool"));
+            Assert.False(File.Exists(shortcut));
+            Assert.Empty(Directory.GetFiles(InstallDir));
         }
 
         // A temporary install folder holding the built updater and an old MeldaRel.exe.
