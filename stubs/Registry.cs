@@ -99,8 +99,9 @@ namespace Microsoft.Win32
 
         private Dictionary<string, Dictionary<string, JsonElement>> Load()
         {
-            var stored = File.Exists(HiveFile())
-                ? JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, JsonElement>>>(File.ReadAllText(HiveFile()))!
+            var file = HiveFile();
+            var stored = File.Exists(file)
+                ? JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, JsonElement>>>(File.ReadAllText(file))!
                 : new Dictionary<string, Dictionary<string, JsonElement>>();
             return stored.ToDictionary(key => key.Key,
                 key => new Dictionary<string, JsonElement>(key.Value, StringComparer.OrdinalIgnoreCase),
@@ -109,8 +110,9 @@ namespace Microsoft.Win32
 
         private void Save(Dictionary<string, Dictionary<string, JsonElement>> keys)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(HiveFile())!);
-            File.WriteAllText(HiveFile(), JsonSerializer.Serialize(keys));
+            var file = HiveFile();
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, JsonSerializer.Serialize(keys));
         }
     }
 }
