@@ -1,6 +1,6 @@
 // Stand-in for the Windows registry (Microsoft.Win32.Registry and RegistryKey), which Linux .NET lacks.
-// Directory.Build.props compiles it into each project only when the build is not on Windows;
-// on Windows the projects bind to the real registry. Only the members that the project calls are here.
+// Directory.Build.props compiles it into each project only when the build is not on Windows and not the
+// installer's win-x64 payload build; on Windows the projects bind to the real registry. Only the members that the project calls are here.
 // Each hive is one JSON file under the user's local application data folder, read anew on every call
 // and saved at every change, so the installer, the app, the uninstaller and the tests see one registry.
 using System;
@@ -32,16 +32,20 @@ namespace Microsoft.Win32
 
         public RegistryKey? OpenSubKey(string name) => OpenSubKey(name, false);
 
-        public RegistryKey? OpenSubKey(string name, bool writable) =>
-            Load().ContainsKey(SubPath(name)) ? new RegistryKey(_hive, SubPath(name), writable) : null;
+        public RegistryKey? OpenSubKey(string name, bool writable)
+        {
+            var path = SubPath(name);
+            return Load().ContainsKey(path) ? new RegistryKey(_hive, path, writable) : null;
+        }
 
         public RegistryKey CreateSubKey(string name)
         {
             var keys = Load();
-            for (var path = SubPath(name); path.Length > 0; path = path.Substring(0, Math.Max(0, path.LastIndexOf('\\'))))
-                keys.TryAdd(path, new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase));
+            var path = SubPath(name);
+            for (var key = path; key.Length > 0; key = key.Substring(0, Math.Max(0, key.LastIndexOf('\\'))))
+                keys.TryAdd(key, new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase));
             Save(keys);
-            return new RegistryKey(_hive, SubPath(name), true);
+            return new RegistryKey(_hive, path, true);
         }
 
         public void DeleteSubKeyTree(string name, bool throwOnMissingSubKey)
