@@ -55,8 +55,11 @@ namespace MeldaRel.Services
                 using (RegistryKey? key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Best Practice Software\\Best Practice\\General", false))
                 { 
                     String siteID = key?.GetValue("SiteID").ToString()?.Trim();
-                    combinedKey = await GetUniqueSiteCodeAsync(siteID);
-                    UniqueId = combinedKey; // Cache result
+                    if (siteID != null)
+                    {
+                        combinedKey = await GetUniqueSiteCodeAsync(siteID);
+                        UniqueId = combinedKey; // Cache result
+                    }
                 }
 
                 return combinedKey;
@@ -247,7 +250,7 @@ namespace MeldaRel.Services
             catch (Exception ex)
             {
                 Console.WriteLine(" RegistryKeyReaderService GetUniqueSiteCode() " + ex.Message + " " + ex.Message);
-                return "";
+                return "ThisIsErrorCode";
             }
         }
 

@@ -140,8 +140,16 @@ internal class Program
         // Move current EXE to backup
         File.Move(TargetExe, BackupExe, true);
 
-        // Move new EXE into place
-        File.Move(TempExe, TargetExe, true);
+        // Move new EXE into place, putting the original back if that fails
+        try
+        {
+            File.Move(TempExe, TargetExe, true);
+        }
+        catch
+        {
+            File.Move(BackupExe, TargetExe, true);
+            throw;
+        }
 
         // Remove the backup
         File.Delete(BackupExe);

@@ -26,6 +26,9 @@ namespace MeldaRel.Tests
         [Fact]
         public async Task BestPracticeContext_IsReadFromItsGeneralKey_AndTheSiteCodeFromItsSiteId()
         {
+            var reader = new RegistryKeyReaderService();
+            Assert.Equal("ThisIsErrorCode", await reader.GetUniquePatientDoctorIdPrefixAsync());
+
             using var general = Registry.CurrentUser.CreateSubKey(BpGeneral);
             general.SetValue("PatientID", "1234");
             general.SetValue("LastUser", "7");
@@ -34,7 +37,6 @@ namespace MeldaRel.Tests
             general.SetValue("PrName", " Main St Practice ");
             general.SetValue("LastLocation", "3");
             general.SetValue("SiteID", "42");
-            var reader = new RegistryKeyReaderService();
 
             var doctorPatient = await reader.GetDoctorPatientIdAsync();
             Assert.Equal(("1234", "7", "Dr Jane Smith", "John Citizen"),
