@@ -28,7 +28,7 @@ namespace MeldaRel
     {
         private readonly Services.IWindowMonitorService _windowMonitorService;
 
-        private readonly Services.IRegistryKeyReaderService _registryService;
+        private readonly Services.IRegistryKeyReaderService _registryKeyReaderService;
         private readonly IConfiguration _configuration;
         private readonly Services.IEventLogger _eventLogger;
 
@@ -52,12 +52,12 @@ namespace MeldaRel
 
         public MainWindow(
             Services.IWindowMonitorService windowMonitorService, 
-            Services.IRegistryKeyReaderService registryService, 
+            Services.IRegistryKeyReaderService registryKeyReaderService, 
             IConfiguration configuration, Services.IEventLogger eventLogger)
         {
             InitializeComponent();
             _windowMonitorService = windowMonitorService;
-            _registryService = registryService;
+            _registryKeyReaderService = registryKeyReaderService;
             _configuration = configuration;
             _eventLogger = eventLogger;
             SystemEvents.SessionSwitch += OnSessionSwitch;
@@ -100,10 +100,10 @@ namespace MeldaRel
 
 
             var hwnd = new WindowInteropHelper(this).Handle;
-            int extendedModeProp = GetWindowLong(hwnd, -20);
-            SetWindowLong(hwnd, -20, extendedModeProp | 0x08000000);
+            int extendedStyle = GetWindowLong(hwnd, -20);
+            SetWindowLong(hwnd, -20, extendedStyle | 0x08000000);
 
-            SetWindowLong(hwnd, -20, extendedModeProp | 0x08000000 | 0x00080000);
+            SetWindowLong(hwnd, -20, extendedStyle | 0x08000000 | 0x00080000);
             SetLayeredWindowAttributes(hwnd, 0, 255, 0x2);
         }
 
@@ -214,7 +214,7 @@ namespace MeldaRel
 
 
                     bool isTargetOnTop = await GetIsTargetOnTopAsync();
-                    var registryOutcome = await _registryService.GetDoctorPatientIdAsync();
+                    var registryOutcome = await _registryKeyReaderService.GetDoctorPatientIdAsync();
                     var patientId = registryOutcome?.PatientID ?? "";
 
                     if (isTargetOnTop && !string.IsNullOrEmpty(patientId) && patientId != "0" && patientId != "e")
@@ -249,7 +249,7 @@ namespace MeldaRel
         {
             try
             {
-                var registryOutcome = await _registryService.GetDoctorPatientIdAsync();
+                var registryOutcome = await _registryKeyReaderService.GetDoctorPatientIdAsync();
                 var patientName = registryOutcome.CurrentPatient?.ToLower().Trim();
 
                 var topWindowName = GetTopWindowName().ToLower();
@@ -301,10 +301,10 @@ namespace MeldaRel
             try
             {
                 var hWnd = GetForegroundWindow();
-                var parrentProcessHandle = GetParent(hWnd);
-                var parrentWindowTitle = GetWindowNameByHandle(parrentProcessHandle);
+                var parentWindowHandle = GetParent(hWnd);
+                var parentWindowTitle = GetWindowNameByHandle(parentWindowHandle);
                 var mainWindowTitle = GetWindowNameByHandle(hWnd);
-                return string.IsNullOrEmpty(parrentWindowTitle.Trim()) ? mainWindowTitle : parrentWindowTitle;
+                return string.IsNullOrEmpty(parentWindowTitle.Trim()) ? mainWindowTitle : parentWindowTitle;
 
             }
             catch
@@ -338,7 +338,7 @@ namespace MeldaRel
             if (Left == startPos.X && Top == startPos.Y)
             {
 
-                var registryResult = await _registryService.GetDoctorPatientIdAsync();
+                var registryResult = await _registryKeyReaderService.GetDoctorPatientIdAsync();
                 var patientId = registryResult.PatientID;
                 if (!string.IsNullOrEmpty(patientId) && patientId != "0" && patientId != "e")
                 {
@@ -361,11 +361,11 @@ namespace MeldaRel
                 var baseUrl = _configuration["AppSettings:BrowserURL"];
 
 
-                var patientRecord = await _registryService.GetDoctorPatientIdAsync();
+                var patientRecord = await _registryKeyReaderService.GetDoctorPatientIdAsync();
                 var doctorId = patientRecord.DoctorID;
                 var patientId = patientRecord.PatientID;
 
-                var practiceRecord = await _registryService.GetPracticeAndLocationDetailsAsync();
+                var practiceRecord = await _registryKeyReaderService.GetPracticeAndLocationDetailsAsync();
                 var locationId = practiceRecord.LocationID;
                 var siteId = practiceRecord.SiteID;
 
