@@ -265,8 +265,8 @@ namespace MeldaRel.Services
                 {
                     for (Int32 i = 0; i < remainingNumberCount; i++)
                     {
-                        Int32 randomNumber = 0;
-                        siteID = randomNumber.ToString() + siteID;
+                        Int32 paddingDigit = 0;
+                        siteID = paddingDigit.ToString() + siteID;
                     }
                 }
 
