@@ -12,7 +12,6 @@ namespace MeldaRel.Services
         private string? _targetProcessName;
         private bool _lastStateWasVisible;
         private readonly IEventLogger _eventLogger;
-        private string? _lastProcessName = string.Empty;
 
         [DllImport("user32.dll")]
         private static extern bool IsWindow(IntPtr hWnd);

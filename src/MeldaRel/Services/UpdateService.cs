@@ -107,14 +107,13 @@ namespace MeldaRel.Services
 
                 await Task.Delay(1500);
 
-                var updaterPath = Path.Combine(AppContext.BaseDirectory, "MeldaRel.Updater.exe");
-                if (!File.Exists(updaterPath))
-                    throw new FileNotFoundException("Updater executable not found.", updaterPath);
+                if (!File.Exists(_updaterPath))
+                    throw new FileNotFoundException("Updater executable not found.", _updaterPath);
 
 
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
-                    FileName = updaterPath,
+                    FileName = _updaterPath,
                     ArgumentList = { manifest.ExeUrl, manifest.Version, manifest.Checksum },
                     UseShellExecute = true
                 });
